@@ -527,3 +527,42 @@ internal sealed class PcscCard : IDisposable
         }
     }
 }
+
+internal sealed record NdefReadResult(string RecordType, string Payload);
+
+internal static class WinSCard
+{
+    private const string Library = "winscard.dll";
+
+    public const int SCARD_S_SUCCESS = 0;
+    public const uint SCARD_SCOPE_USER = 0;
+    public const uint SCARD_SHARE_SHARED = 2;
+    public const uint SCARD_PROTOCOL_T0 = 1;
+    public const uint SCARD_PROTOCOL_T1 = 2;
+    public const uint SCARD_LEAVE_CARD = 0;
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SCARD_IO_REQUEST
+    {
+        public uint dwProtocol;
+        public uint cbPciLength;
+    }
+
+    [DllImport(Library)]
+    public static extern int SCardEstablishContext(uint dwScope, IntPtr pvReserved1, IntPtr pvReserved2, out IntPtr phContext);
+
+    [DllImport(Library)]
+    public static extern int SCardReleaseContext(IntPtr hContext);
+
+    [DllImport(Library, EntryPoint = "SCardListReadersW", CharSet = CharSet.Unicode)]
+    public static extern int SCardListReaders(IntPtr hContext, string? mszGroups, IntPtr mszReaders, ref int pcchReaders);
+
+    [DllImport(Library, EntryPoint = "SCardConnectW", CharSet = CharSet.Unicode)]
+    public static extern int SCardConnect(IntPtr hContext, string szReader, uint dwShareMode, uint dwPreferredProtocols, out IntPtr phCard, out uint pdwActiveProtocol);
+
+    [DllImport(Library)]
+    public static extern int SCardDisconnect(IntPtr hCard, uint dwDisposition);
+
+    [DllImport(Library)]
+    public static extern int SCardTransmit(IntPtr hCard, ref SCARD_IO_REQUEST pioSendPci, byte[] pbSendBuffer, int cbSendLength, IntPtr pioRecvPci, byte[] pbRecvBuffer, ref int pcbRecvLength);
+}

@@ -276,3 +276,9 @@ internal sealed class LocalHttpServer
             "Access-Control-Max-Age: 86400\r\n";
     }
 }
+
+internal sealed record HttpRequest(string Method, string Path, IReadOnlyDictionary<string, string> Headers, string Body);
+
+internal sealed record WriteRequest(string Payload);
+
+internal sealed record ApiResponse(bool Ok, string Message, string? Error);
