@@ -30,7 +30,24 @@ typedef struct { DWORD dwProtocol; DWORD cbPciLength; } SCARD_IO_REQUEST;
 #define SCARD_PROTOCOL_T1 2
 #define PAGES 45
 
+/* A context is the readers folder; a card is its reader's file. */
 typedef struct { char path[PATH_MAX + NAME_MAX + 2]; } handle;
+
+static LONG open_handle(const char *path, SCARDHANDLE *out)
+{
+    handle *h = calloc(1, sizeof *h);
+    if (!h) return SCARD_E_NO_SERVICE;
+    snprintf(h->path, sizeof h->path, "%s", path);
+    *out = (SCARDHANDLE)h;
+    return SCARD_S_SUCCESS;
+}
+
+static LONG close_handle(SCARDHANDLE h)
+{
+    if (!h) return SCARD_E_INVALID_HANDLE;
+    free((handle *)h);
+    return SCARD_S_SUCCESS;
+}
 
 static int visible(const struct dirent *entry) { return entry->d_name[0] != '.' && entry->d_type != DT_DIR; }
 
@@ -103,18 +120,12 @@ API LONG SCardEstablishContext(DWORD scope, const void *reserved1, const void *r
     struct stat info;
     if (!folder || !*folder) folder = "readers";
     if (stat(folder, &info) != 0 || !S_ISDIR(info.st_mode)) return SCARD_E_NO_SERVICE;
-    handle *h = calloc(1, sizeof *h);
-    if (!h) return SCARD_E_NO_SERVICE;
-    snprintf(h->path, sizeof h->path, "%s", folder);
-    *context = (SCARDHANDLE)h;
-    return SCARD_S_SUCCESS;
+    return open_handle(folder, context);
 }
 
 API LONG SCardReleaseContext(SCARDHANDLE context)
 {
-    if (!context) return SCARD_E_INVALID_HANDLE;
-    free((handle *)context);
-    return SCARD_S_SUCCESS;
+    return close_handle(context);
 }
 
 API LONG SCardListReadersW(SCARDHANDLE context, const uint16_t *groups, uint16_t *readers, DWORD *length)
@@ -144,27 +155,21 @@ API LONG SCardConnectW(SCARDHANDLE context, const uint16_t *reader, DWORD share,
 {
     (void)share; (void)protocols;
     if (!context) return SCARD_E_INVALID_HANDLE;
-    char name[NAME_MAX + 1];
+    char name[NAME_MAX + 1], path[sizeof ((handle *)0)->path];
     struct stat info;
     to_utf8(reader, name, sizeof name);
-    handle *h = calloc(1, sizeof *h);
-    if (!h) return SCARD_E_NO_SERVICE;
-    int size = snprintf(h->path, sizeof h->path, "%s/%s", ((handle *)context)->path, name);
-    int known = size < (int)sizeof h->path && name[0] != '.' && !strchr(name, '/')
-        && stat(h->path, &info) == 0 && S_ISREG(info.st_mode);
-    LONG result = !known ? SCARD_E_UNKNOWN_READER : info.st_size == 0 ? SCARD_W_REMOVED_CARD : SCARD_S_SUCCESS;
-    if (result != SCARD_S_SUCCESS) { free(h); return result; }
-    *card = (SCARDHANDLE)h;
-    *protocol = SCARD_PROTOCOL_T1;
-    return SCARD_S_SUCCESS;
+    int size = snprintf(path, sizeof path, "%s/%s", ((handle *)context)->path, name);
+    int known = size < (int)sizeof path && name[0] != '.' && !strchr(name, '/')
+        && stat(path, &info) == 0 && S_ISREG(info.st_mode);
+    LONG result = !known ? SCARD_E_UNKNOWN_READER : info.st_size == 0 ? SCARD_W_REMOVED_CARD : open_handle(path, card);
+    if (result == SCARD_S_SUCCESS) *protocol = SCARD_PROTOCOL_T1;
+    return result;
 }
 
 API LONG SCardDisconnect(SCARDHANDLE card, DWORD disposition)
 {
     (void)disposition;
-    if (!card) return SCARD_E_INVALID_HANDLE;
-    free((handle *)card);
-    return SCARD_S_SUCCESS;
+    return close_handle(card);
 }
 
 /* The ACR122U's pseudo-APDUs: get the UID, read a page, write a page; anything else answers 63 00. */

@@ -18,6 +18,7 @@ public sealed class BridgeTests : IDisposable
     private const string Header = "045E21F3 3A7B6C80 AD480000 E1101200"; // pages 0 to 3: UID and capability container
 
     private static readonly string Readers = Path.Combine(Path.GetTempPath(), $"nfc-bridge-tests-{Environment.ProcessId}");
+    private static readonly string AcrFile = Path.Combine(Readers, Acr);
     private static readonly HttpClient Client = StartBridge();
 
     [DllImport("libc", EntryPoint = "setenv")]
@@ -50,7 +51,7 @@ public sealed class BridgeTests : IDisposable
         File.WriteAllLines(Path.Combine(Readers, reader), pages);
     }
 
-    private static string Page(int page) => File.ReadAllLines(Path.Combine(Readers, Acr))[page].Replace(" ", string.Empty);
+    private static string Page(int page) => File.ReadAllLines(AcrFile)[page].Replace(" ", string.Empty);
 
     private static async Task<(HttpStatusCode Status, JsonElement Json)> Send(HttpMethod method, string path, string? body = null)
     {
@@ -102,7 +103,7 @@ public sealed class BridgeTests : IDisposable
     [Fact]
     public async Task Status_reports_no_tag_and_no_service()
     {
-        File.WriteAllText(Path.Combine(Readers, Acr), string.Empty);
+        Lay(Acr, string.Empty);
         var (_, json) = await Send(HttpMethod.Get, "/nfc/status");
         Assert.True(json.GetProperty("ok").GetBoolean());
         Assert.False(json.GetProperty("cardPresent").GetBoolean());
@@ -190,7 +191,7 @@ public sealed class BridgeTests : IDisposable
     public async Task Write_refuses_what_it_cannot_write()
     {
         Lay(Acr, Header + "0300FE");
-        var tag = File.ReadAllText(Path.Combine(Readers, Acr));
+        var tag = File.ReadAllText(AcrFile);
 
         var (_, relative) = await Send(HttpMethod.Post, "/nfc/write", """{"url":"robot/7"}""");
         var (_, tooLong) = await Send(HttpMethod.Post, "/nfc/write", $$"""{"url":"https://example.org/{{new string('a', 140)}}"}""");
@@ -200,7 +201,7 @@ public sealed class BridgeTests : IDisposable
         Assert.Contains("absolute URL", Text(relative, "error"));
         Assert.Contains("too large", Text(tooLong, "error"));
         Assert.Equal("Unable to write NFC tag.", Text(tooLong, "message"));
-        Assert.Equal(tag, File.ReadAllText(Path.Combine(Readers, Acr)));
+        Assert.Equal(tag, File.ReadAllText(AcrFile));
         Assert.Equal(HttpStatusCode.InternalServerError, emptyStatus);
         Assert.Equal("Bridge error", Text(empty, "message"));
         Assert.Equal(HttpStatusCode.InternalServerError, noValueStatus);
