@@ -131,7 +131,7 @@ internal static class Type2Ndef
         [0x04] = "https://",
         [0x05] = "tel:",
         [0x06] = "mailto:",
-        [0x0D] = "ftp://ftp.",
+        [0x0D] = "ftp://",
         [0x1D] = "file://"
     };
 
@@ -201,8 +201,9 @@ internal static class Type2Ndef
             page++;
         }
 
-        // Clear a few pages after the terminator so stale content is not misread.
-        for (var i = 0; i < 6; i++)
+        // Clear a few pages after the terminator so stale content is not misread, within user memory (pages 4 to 39):
+        // pages 40 to 44 hold the lock bytes, configuration and password.
+        for (var i = 0; i < 6 && page < 40; i++)
         {
             card.WritePage(page, new byte[] { 0x00, 0x00, 0x00, 0x00 });
             page++;
@@ -307,6 +308,12 @@ internal static class Type2Ndef
             {
                 break;
             }
+
+            // Any other TLV (lock control, memory control, proprietary) is skipped by its length.
+            if (i + 1 < data.Length)
+            {
+                i += data[i + 1] == 0xFF && i + 3 < data.Length ? 3 + (data[i + 2] << 8) + data[i + 3] : 1 + data[i + 1];
+            }
         }
 
         throw new InvalidOperationException("No NDEF message was found on the tag.");
@@ -362,8 +369,9 @@ internal static class Type2Ndef
 
             var languageLength = payload[0] & 0x3F;
             var textOffset = 1 + languageLength;
+            var encoding = (payload[0] & 0x80) != 0 ? Encoding.BigEndianUnicode : Encoding.UTF8;
             var text = textOffset < payload.Length
-                ? Encoding.UTF8.GetString(payload, textOffset, payload.Length - textOffset)
+                ? encoding.GetString(payload, textOffset, payload.Length - textOffset)
                 : string.Empty;
 
             return new NdefReadResult("text", text);

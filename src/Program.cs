@@ -29,6 +29,12 @@ internal sealed class LocalHttpServer
         WriteIndented = false
     };
 
+    // Origins of the pages that may call the bridge, comma-separated: NFC_BRIDGE_ALLOWED_ORIGINS=https://app.example
+    private readonly HashSet<string> _allowedOrigins = new(
+        (Environment.GetEnvironmentVariable("NFC_BRIDGE_ALLOWED_ORIGINS") ?? string.Empty)
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+        StringComparer.OrdinalIgnoreCase);
+
     public LocalHttpServer(int port, NfcService nfc)
     {
         _port = port;
@@ -64,11 +70,19 @@ internal sealed class LocalHttpServer
                 return;
             }
 
+            request.Headers.TryGetValue("Origin", out var origin);
+
             try
             {
+                if (origin != null && !_allowedOrigins.Contains(origin))
+                {
+                    await WriteJsonAsync(stream, 403, new ApiResponse(false, "Origin not allowed", origin));
+                    return;
+                }
+
                 if (request.Method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
                 {
-                    await WriteOptionsAsync(stream);
+                    await WriteOptionsAsync(stream, origin);
                     return;
                 }
 
@@ -78,14 +92,14 @@ internal sealed class LocalHttpServer
                 if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) && path == "/nfc/status")
                 {
                     response = _nfc.Status();
-                    await WriteJsonAsync(stream, 200, response);
+                    await WriteJsonAsync(stream, 200, response, origin);
                     return;
                 }
 
                 if (request.Method.Equals("POST", StringComparison.OrdinalIgnoreCase) && path == "/nfc/read")
                 {
                     response = _nfc.Read();
-                    await WriteJsonAsync(stream, 200, response);
+                    await WriteJsonAsync(stream, 200, response, origin);
                     return;
                 }
 
@@ -93,15 +107,15 @@ internal sealed class LocalHttpServer
                 {
                     var writeRequest = ParseWriteRequest(request.Body);
                     response = _nfc.Write(writeRequest.Payload);
-                    await WriteJsonAsync(stream, 200, response);
+                    await WriteJsonAsync(stream, 200, response, origin);
                     return;
                 }
 
-                await WriteJsonAsync(stream, 404, new ApiResponse(false, "Endpoint not found", path));
+                await WriteJsonAsync(stream, 404, new ApiResponse(false, "Endpoint not found", path), origin);
             }
             catch (Exception ex)
             {
-                await WriteJsonAsync(stream, 500, new ApiResponse(false, "Bridge error", ex.Message));
+                await WriteJsonAsync(stream, 500, new ApiResponse(false, "Bridge error", ex.Message), origin);
             }
         }
     }
@@ -229,18 +243,18 @@ internal sealed class LocalHttpServer
         return -1;
     }
 
-    private async Task WriteOptionsAsync(System.Net.Sockets.NetworkStream stream)
+    private async Task WriteOptionsAsync(System.Net.Sockets.NetworkStream stream, string? origin)
     {
         var response =
             "HTTP/1.1 204 No Content\r\n" +
-            CorsHeaders() +
+            CorsHeaders(origin) +
             "Content-Length: 0\r\n" +
             "Connection: close\r\n\r\n";
 
         await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes(response));
     }
 
-    private async Task WriteJsonAsync(System.Net.Sockets.NetworkStream stream, int statusCode, object payload)
+    private async Task WriteJsonAsync(System.Net.Sockets.NetworkStream stream, int statusCode, object payload, string? origin = null)
     {
         var json = JsonSerializer.Serialize(payload, _jsonOptions);
         var body = System.Text.Encoding.UTF8.GetBytes(json);
@@ -250,6 +264,7 @@ internal sealed class LocalHttpServer
             200 => "OK",
             204 => "No Content",
             400 => "Bad Request",
+            403 => "Forbidden",
             404 => "Not Found",
             500 => "Internal Server Error",
             _ => "OK"
@@ -257,7 +272,7 @@ internal sealed class LocalHttpServer
 
         var header =
             $"HTTP/1.1 {statusCode} {statusText}\r\n" +
-            CorsHeaders() +
+            CorsHeaders(origin) +
             "Content-Type: application/json; charset=utf-8\r\n" +
             $"Content-Length: {body.Length}\r\n" +
             "Connection: close\r\n\r\n";
@@ -266,10 +281,16 @@ internal sealed class LocalHttpServer
         await stream.WriteAsync(body);
     }
 
-    private static string CorsHeaders()
+    // CORS and private-network access go only to an allowed origin; a request with no Origin (not a page) gets none.
+    private static string CorsHeaders(string? origin)
     {
+        if (origin == null)
+        {
+            return string.Empty;
+        }
+
         return
-            "Access-Control-Allow-Origin: *\r\n" +
+            $"Access-Control-Allow-Origin: {origin}\r\n" +
             "Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n" +
             "Access-Control-Allow-Headers: Content-Type\r\n" +
             "Access-Control-Allow-Private-Network: true\r\n" +

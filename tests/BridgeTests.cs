@@ -35,6 +35,7 @@ public sealed class BridgeTests : IDisposable
     private static HttpClient StartBridge()
     {
         SetEnvironment("WINSCARD_READERS", Readers, 1);
+        Environment.SetEnvironmentVariable("NFC_BRIDGE_ALLOWED_ORIGINS", "https://app.example");
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -53,10 +54,11 @@ public sealed class BridgeTests : IDisposable
 
     private static string Page(int page) => File.ReadAllLines(AcrFile)[page].Replace(" ", string.Empty);
 
-    private static async Task<(HttpStatusCode Status, JsonElement Json)> Send(HttpMethod method, string path, string? body = null)
+    private static async Task<(HttpStatusCode Status, JsonElement Json)> Send(HttpMethod method, string path, string? body = null, string? origin = null)
     {
         using var request = new HttpRequestMessage(method, path);
         if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+        if (origin != null) request.Headers.Add("Origin", origin);
         using var response = await Client.SendAsync(request);
         var text = await response.Content.ReadAsStringAsync();
         return (response.StatusCode, JsonDocument.Parse(text).RootElement);
@@ -131,6 +133,8 @@ public sealed class BridgeTests : IDisposable
     [Theory]
     [InlineData("030CD101085402656E68656C6C6FFE", "text", "hello")]
     [InlineData("0308D20302612F626869FE", "a/b", "aGk=")]
+    [InlineData("0103A010440310D1010C55046578616D706C652E6F7267FE", "url", "https://example.org")] // after a lock control TLV
+    [InlineData("030AD10106550D782E6F7267FE", "url", "ftp://x.org")]
     public async Task Read_decodes_text_and_other_records(string tlv, string recordType, string payload)
     {
         Lay(Acr, Header + tlv);
@@ -162,7 +166,8 @@ public sealed class BridgeTests : IDisposable
     [Fact]
     public async Task Write_puts_a_url_record_from_page_4_and_sets_the_capability_container()
     {
-        Lay(Acr, "045E21F3 3A7B6C80 AD480000 00000000");
+        const string config = "000000BD 040000FF 00050000 FFFFFFFF 00000000"; // pages 40 to 44: lock bytes, configuration, password
+        Lay(Acr, "045E21F3 3A7B6C80 AD480000 00000000" + new string('0', 36 * 8) + config);
 
         var (_, json) = await Send(HttpMethod.Post, "/nfc/write", """{"url":"https://www.example.com/robot/7"}""");
 
@@ -172,6 +177,10 @@ public sealed class BridgeTests : IDisposable
             string.Concat(Enumerable.Range(4, 7).Select(Page)));
         (_, json) = await Send(HttpMethod.Post, "/nfc/read");
         Assert.Equal("https://www.example.com/robot/7", Text(json, "payload"));
+
+        (_, json) = await Send(HttpMethod.Post, "/nfc/write", $$"""{"url":"https://example.org/{{new string('a', 116)}}"}""");
+        Assert.True(json.GetProperty("ok").GetBoolean());
+        Assert.Equal(config.Replace(" ", string.Empty), string.Concat(Enumerable.Range(40, 5).Select(Page)));
     }
 
     [Theory]
@@ -209,14 +218,22 @@ public sealed class BridgeTests : IDisposable
     }
 
     [Fact]
-    public async Task Options_answers_the_preflight()
+    public async Task Options_answers_the_preflight_of_an_allowed_origin_only()
     {
-        using var response = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/anything"));
+        using var preflight = new HttpRequestMessage(HttpMethod.Options, "/anything");
+        preflight.Headers.Add("Origin", "https://app.example");
+        using var response = await Client.SendAsync(preflight);
 
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
-        Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal("https://app.example", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
         Assert.Equal("true", response.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
         Assert.Equal("GET, POST, OPTIONS", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
+
+        Lay(Acr, Header);
+        var (status, json) = await Send(HttpMethod.Post, "/nfc/write", """{"url":"https://other.example"}""", "https://other.example");
+        Assert.Equal(HttpStatusCode.Forbidden, status);
+        Assert.Equal("Origin not allowed", Text(json, "message"));
+        Assert.Equal(Header.Replace(" ", string.Empty), string.Concat(Enumerable.Range(0, 4).Select(Page)));
     }
 
     [Fact]
