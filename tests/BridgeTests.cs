@@ -230,10 +230,11 @@ public sealed class BridgeTests : IDisposable
         Assert.Equal("GET, POST, OPTIONS", response.Headers.GetValues("Access-Control-Allow-Methods").Single());
 
         Lay(Acr, Header);
+        var tag = File.ReadAllText(AcrFile);
         var (status, json) = await Send(HttpMethod.Post, "/nfc/write", """{"url":"https://other.example"}""", "https://other.example");
         Assert.Equal(HttpStatusCode.Forbidden, status);
         Assert.Equal("Origin not allowed", Text(json, "message"));
-        Assert.Equal(Header.Replace(" ", string.Empty), string.Concat(Enumerable.Range(0, 4).Select(Page)));
+        Assert.Equal(tag, File.ReadAllText(AcrFile));
     }
 
     [Fact]
