@@ -490,8 +490,7 @@ internal sealed class PcscCard : IDisposable
             throw new ArgumentException("Exactly four bytes are required for a Type 2 page write.", nameof(fourBytes));
         }
 
-        var command = new byte[] { 0xFF, 0xD6, 0x00, page, 0x04, fourBytes[0], fourBytes[1], fourBytes[2], fourBytes[3] };
-        Transmit(command);
+        Transmit(new byte[] { 0xFF, 0xD6, 0x00, page, 0x04, fourBytes[0], fourBytes[1], fourBytes[2], fourBytes[3] });
     }
 
     private byte[] Transmit(byte[] command)

@@ -87,27 +87,23 @@ internal sealed class LocalHttpServer
                 }
 
                 var path = request.Path.TrimEnd('/').ToLowerInvariant();
-                object response;
 
                 if (request.Method.Equals("GET", StringComparison.OrdinalIgnoreCase) && path == "/nfc/status")
                 {
-                    response = _nfc.Status();
-                    await WriteJsonAsync(stream, 200, response, origin);
+                    await WriteJsonAsync(stream, 200, _nfc.Status(), origin);
                     return;
                 }
 
                 if (request.Method.Equals("POST", StringComparison.OrdinalIgnoreCase) && path == "/nfc/read")
                 {
-                    response = _nfc.Read();
-                    await WriteJsonAsync(stream, 200, response, origin);
+                    await WriteJsonAsync(stream, 200, _nfc.Read(), origin);
                     return;
                 }
 
                 if (request.Method.Equals("POST", StringComparison.OrdinalIgnoreCase) && path == "/nfc/write")
                 {
                     var writeRequest = ParseWriteRequest(request.Body);
-                    response = _nfc.Write(writeRequest.Payload);
-                    await WriteJsonAsync(stream, 200, response, origin);
+                    await WriteJsonAsync(stream, 200, _nfc.Write(writeRequest.Payload), origin);
                     return;
                 }
 
